@@ -636,7 +636,7 @@ class SetupForm : Form
             // An install is recognised by index.php under www\gartelix; the length test skips empty
             // text and bare drive text such as "C:".
             present = dir.Length > 2 &&
-                      File.Exists(Path.Combine(dir, "www\\gartelix\\index.php"));
+                      File.Exists(Path.Combine(dir, "www", "gartelix", "index.php"));
         }
         catch { }
 
@@ -644,7 +644,7 @@ class SetupForm : Form
         // that older folder.
         if (!present && !String.Equals(dir, GartelixSetup.OldInstallDir(), StringComparison.OrdinalIgnoreCase))
         {
-            try { oldPresent = File.Exists(Path.Combine(GartelixSetup.OldInstallDir(), "www\\gartelix\\index.php")); }
+            try { oldPresent = File.Exists(Path.Combine(GartelixSetup.OldInstallDir(), "www", "gartelix", "index.php")); }
             catch { }
             if (oldPresent) legacyDir = GartelixSetup.OldInstallDir();
         }
@@ -653,7 +653,7 @@ class SetupForm : Form
         // self-comparison.
         if (!present && !oldPresent && !String.Equals(dir, GartelixSetup.PreviousProgramFilesInstallDir(), StringComparison.OrdinalIgnoreCase))
         {
-            try { oldPresent = File.Exists(Path.Combine(GartelixSetup.PreviousProgramFilesInstallDir(), "www\\gartelix\\index.php")); }
+            try { oldPresent = File.Exists(Path.Combine(GartelixSetup.PreviousProgramFilesInstallDir(), "www", "gartelix", "index.php")); }
             catch { }
             if (oldPresent) legacyDir = GartelixSetup.PreviousProgramFilesInstallDir();
         }
@@ -672,7 +672,7 @@ class SetupForm : Form
                 // Reads server.ini from whichever folder was found so an update keeps its
                 // preferred ports; 20 and 21 are the lengths of the two key prefixes. A missing or
                 // unreadable file is ignored.
-                foreach (string ln in File.ReadAllLines(Path.Combine(legacyDir, "tools\\server.ini")))
+                foreach (string ln in File.ReadAllLines(Path.Combine(legacyDir, "tools", "server.ini")))
                 {
                     if (ln.StartsWith("http_port_preferred="))
                     {
@@ -1072,7 +1072,8 @@ class SetupForm : Form
         // Requires a drive-letter path such as C:\...; a bare C:\ is trimmed to C: and fails the
         // length test, and \\server\share fails because its second character is not ':'. The last
         // folder must be UNICBTC, and the listed shell characters are rejected.
-        if (dir.Length < 3 || !Char.IsLetter(dir[0]) || dir[1] != ':' || dir[2] != '\\')
+        // Where '/' separates folders, a rooted path such as /srv/UNICBTC is the full path.
+        if (Path.DirectorySeparatorChar == '/' ? !dir.StartsWith("/") : (dir.Length < 3 || !Char.IsLetter(dir[0]) || dir[1] != ':' || dir[2] != '\\'))
             err = "Enter a full folder path, for example " + GartelixSetup.DefaultInstallDir() + ".";
         else if (!String.Equals(Path.GetFileName(dir), "UNICBTC", StringComparison.OrdinalIgnoreCase))
             err = "The install folder must end in UNICBTC. Choose its parent folder with Browse.";
@@ -1448,7 +1449,7 @@ class SetupForm : Form
     void LaunchApp()
     {
         // The program is expected under tools in the install folder; a missing file is skipped.
-        string exe = Path.Combine(installDir, "tools\\MeltaTec.exe");
+        string exe = Path.Combine(installDir, "tools", "MeltaTec.exe");
         try
         {
             if (File.Exists(exe))
