@@ -524,4 +524,50 @@ namespace MeltaTec
             }
         }
     }
+
+    /// <summary>
+    /// Runs the copied Install-GARTELIX.ps1 next to this program in uninstall mode on App.RootDir
+    /// and shows its result.
+    /// </summary>
+    class UninstallRunForm : ToolForm
+    {
+        string reason = "";
+
+        public UninstallRunForm() : base("Uninstall")
+        {
+            Shown += delegate { Go(); };
+        }
+
+        void Go()
+        {
+            string script = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "Install-GARTELIX.ps1");
+            if (!File.Exists(script))
+            {
+                Done("bad", "GARTELIX MAKER could not be removed", "Install-GARTELIX.ps1 was not found:\r\n" + script);
+                AddButton("Close", true, delegate { Close(); });
+                return;
+            }
+            Busy("Removing GARTELIX MAKER...", "The database is copied to your desktop, then " + App.RootDir + " is removed. Please wait.");
+            Run(delegate {
+                var si = new System.Diagnostics.ProcessStartInfo(App.PowerShellExe(), "-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File \"" + script + "\" -Uninstall -NoPause -InstallDir \"" + App.RootDir + "\"");
+                si.UseShellExecute = false; si.CreateNoWindow = true; si.RedirectStandardOutput = true;
+                si.WorkingDirectory = Path.GetDirectoryName(script);
+                using (var p = System.Diagnostics.Process.Start(si))
+                {
+                    // The last FAIL line the script writes is the reason shown on failure.
+                    string ln;
+                    while ((ln = p.StandardOutput.ReadLine()) != null)
+                        if (ln.StartsWith("@@FAIL|")) reason = ln.Substring(7).Replace("\\n", "\r\n");
+                    p.WaitForExit();
+                    return p.ExitCode;
+                }
+            }, delegate(int rc) {
+                if (rc == 0 && reason == "")
+                    Done("ok", "GARTELIX MAKER has been removed", App.RootDir + " was removed from this computer.");
+                else
+                    Done("bad", "GARTELIX MAKER could not be removed", reason != "" ? reason : "The uninstall stopped with exit code " + rc + ".");
+                AddButton("Close", true, delegate { Close(); });
+            });
+        }
+    }
 }
