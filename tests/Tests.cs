@@ -132,4 +132,24 @@ public class Tests
         Assert.IsFalse(Directory.Exists(root));
         Assert.IsTrue(Directory.Exists(Path.Combine(dir, "desk")));
     }
+
+    static object Field(object o, string n) { return o.GetType().GetField(n, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(o); }
+    static object Call(object o, string n, params object[] a) { return o.GetType().GetMethod(n, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(o, a); }
+
+    [Test] public void SetupArgsAndScriptLines()
+    {
+        SetupForm f = new SetupForm(new[] { "--HttpPort", "80", "/httpsport", "9443", "-InstallDir", dir, "-NoAutoStart", "-x" });
+        Assert.AreEqual(8800, Field(f, "port"));
+        Assert.AreEqual(9443, Field(f, "securePort"));
+        Assert.AreEqual(false, Field(f, "autoStart"));
+        Assert.AreEqual(Path.Combine(dir, "UNICBTC"), Field(f, "installDir"));
+        Call(f, "OnScriptLine", "@@RESULT|port=8811");
+        Call(f, "OnScriptLine", "@@RESULT|port=8812");
+        Call(f, "OnScriptLine", "@@RESULT|ip=");
+        Call(f, "OnScriptLine", "@@FAIL|disk\\nfull");
+        Assert.AreEqual("8811", Call(f, "First", "port", "0"));
+        Assert.AreEqual("1.2.3.4", Call(f, "First", "ip", "1.2.3.4"));
+        Assert.AreEqual("disk\r\nfull", Field(f, "failMessage"));
+        f.Dispose();
+    }
 }
