@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Windows.Forms;
 using NUnit.Framework;
 using MeltaTec;
 
@@ -13,7 +14,7 @@ public class Tests
     string dir;
 
     [SetUp] public void Make() { dir = Path.Combine(Path.GetTempPath(), "gxt" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(dir); }
-    [TearDown] public void Drop() { try { Run("stop"); } catch { } try { Directory.Delete(dir, true); } catch { } }
+    [TearDown] public void Drop() { Process.Start("pkill", "-f \"--serve " + dir + "\"").WaitForExit(); try { Directory.Delete(dir, true); } catch { } }
 
     static byte[] Payload(string name, byte[] data, string magic)
     {
@@ -151,5 +152,107 @@ public class Tests
         Assert.AreEqual("1.2.3.4", Call(f, "First", "ip", "1.2.3.4"));
         Assert.AreEqual("disk\r\nfull", Field(f, "failMessage"));
         f.Dispose();
+    }
+
+    static void Set(object o, string n, object v) { o.GetType().GetField(n, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(o, v); }
+    static void Pump(Func<bool> done) { for (int i = 0; i < 600 && !done(); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); } }
+
+    static System.Collections.Generic.IEnumerable<Button> Buttons(Control c)
+    {
+        foreach (Control x in c.Controls) { if (x is Button) yield return (Button)x; foreach (Button b in Buttons(x)) yield return b; }
+    }
+    static Button Btn(Control c, string text) { foreach (Button b in Buttons(c)) if (b.Text == text) return b; return null; }
+
+    // While `act` runs, presses each caption in turn in the modal window that shows it (a program
+    // dialog or Mono's MessageBoxForm) and returns the message box texts seen.
+    static string Answer(string answer, Action act) { return Answer(new[] { answer }, act); }
+    static string Answer(string[] answers, Action act)
+    {
+        string seen = null;
+        int k = 0;
+        var t = new Timer { Interval = 100 };
+        t.Tick += delegate {
+            foreach (Form f in Application.OpenForms)
+                if (f.Modal && k < answers.Length && Btn(f, answers[k]) != null)
+                {
+                    if (f.GetType().Name == "MessageBoxForm") seen += (string)Field(f, "msgbox_text");
+                    Btn(f, answers[k++]).PerformClick();
+                    return;
+                }
+        };
+        t.Start(); act(); t.Stop();
+        return seen;
+    }
+
+    [Test] public void SetupValidateNamesTheFirstError()
+    {
+        SetupForm f = new SetupForm(new[] { "-InstallDir", dir });
+        Func<string, string, string> check = (folder, http) => {
+            ((TextBox)Field(f, "txtDir")).Text = folder; ((TextBox)Field(f, "txtPort")).Text = http;
+            return Answer("OK", () => Assert.IsFalse((bool)Call(f, "Validate")));
+        };
+        StringAssert.StartsWith("Enter a full folder path", check("UNICBTC", "8800"));
+        StringAssert.StartsWith("The install folder must end in UNICBTC", check(dir, "8800"));
+        StringAssert.Contains("character", check("/a%b/UNICBTC", "8800"));
+        StringAssert.StartsWith("Enter a Server Port", check("/x/UNICBTC", "70000"));
+        StringAssert.StartsWith("Port 80 is reserved", check("/x/UNICBTC", "80"));
+        StringAssert.StartsWith("Server Port and Secure Port", check("/x/UNICBTC", "8843"));
+        Assert.AreEqual(Path.Combine(dir, "UNICBTC"), Field(f, "installDir"));
+        ((TextBox)Field(f, "txtDir")).Text = "/x/UNICBTC"; ((TextBox)Field(f, "txtPort")).Text = "8801";
+        Assert.IsTrue((bool)Call(f, "Validate"));
+        Assert.AreEqual("/x/UNICBTC", Field(f, "installDir"));
+        Assert.AreEqual(8801, Field(f, "port"));
+        f.Dispose();
+    }
+
+    [Test] public void SetupFinishedPrefersFailLineThenErrorsThenExitCode()
+    {
+        SetupForm f = new SetupForm(new[] { "-InstallDir", dir });
+        Call(f, "Finished", 0);
+        Assert.AreSame(Field(f, "pFinish"), Field(f, "current"));
+        Assert.AreEqual(0, f.ExitCode);
+        Call(f, "Finished", 3);
+        Assert.AreSame(Field(f, "pFail"), Field(f, "current"));
+        Assert.AreEqual(1, f.ExitCode);
+        StringAssert.StartsWith("The installation script stopped with exit code 3.", ((TextBox)Field(f, "failText")).Text);
+        ((StringBuilder)Field(f, "errLines")).Append("stderr says no");
+        Call(f, "Finished", 2);
+        StringAssert.StartsWith("stderr says no", ((TextBox)Field(f, "failText")).Text);
+        Call(f, "OnScriptLine", "@@FAIL|PHP does not start");
+        Call(f, "Finished", 0);
+        Assert.AreSame(Field(f, "pFail"), Field(f, "current"));
+        StringAssert.StartsWith("An antivirus", ((TextBox)Field(f, "failText")).Text);
+        f.Dispose();
+    }
+
+    [Test] public void SetupInstallsThenFailsOnUnwritableFolder()
+    {
+        SetupForm f = new SetupForm(new[] { "-InstallDir", dir, "-NoAutoStart" });
+        f.Show();
+        Call(f, "StartInstall");
+        StringAssert.StartsWith("Please wait", Answer("OK", () => f.Close()));
+        Pump(() => !(bool)Field(f, "installing"));
+        Assert.IsFalse(f.IsDisposed);
+        Assert.AreSame(Field(f, "pFinish"), Field(f, "current"));
+        Assert.IsTrue(File.Exists(Path.Combine(dir, "UNICBTC", "tools", "MeltaTec.exe")));
+        File.WriteAllText(Path.Combine(dir, "file"), "");
+        Set(f, "installDir", Path.Combine(dir, "file", "UNICBTC"));
+        Call(f, "StartInstall");
+        Pump(() => !(bool)Field(f, "installing"));
+        Assert.AreSame(Field(f, "pFail"), Field(f, "current"));
+        StringAssert.Contains("could not be written", ((TextBox)Field(f, "failText")).Text);
+        Assert.AreEqual(1, f.ExitCode);
+        Assert.IsNull(Answer("Yes", () => Call(f, "OnCancel")));
+        Assert.IsTrue(f.IsDisposed);
+    }
+
+    [Test] public void SetupCancelAsksFirst()
+    {
+        SetupForm f = new SetupForm(new string[0]);
+        f.Show();
+        StringAssert.StartsWith("Cancel the installation", Answer("No", () => Call(f, "OnCancel")));
+        Assert.IsFalse(f.IsDisposed);
+        Answer("Yes", () => Call(f, "OnCancel"));
+        Assert.IsTrue(f.IsDisposed);
     }
 }
