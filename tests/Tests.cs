@@ -14,7 +14,7 @@ public class Tests
     string dir;
 
     [SetUp] public void Make() { dir = Path.Combine(Path.GetTempPath(), "gxt" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(dir); }
-    [TearDown] public void Drop() { Process.Start("pkill", "-f \"--serve " + dir + "\"").WaitForExit(); try { Directory.Delete(dir, true); } catch { } }
+    [TearDown] public void Drop() { Process.Start("pkill", "-f \"serve " + dir + "\"").WaitForExit(); try { Directory.Delete(dir, true); } catch { } }
 
     static byte[] Payload(string name, byte[] data, string magic)
     {
@@ -105,13 +105,98 @@ public class Tests
         Assert.AreNotEqual(0, p.ExitCode);
     }
 
-    [Test] public void SettingsSetReplacesKeyOrAppends()
+    static ToolForm Open(string mode)
     {
-        var lines = new System.Collections.Generic.List<string> { "http_port_preferred=8800", "http_port=8800" };
-        var set = typeof(SettingsForm).GetMethod("Set", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-        set.Invoke(null, new object[] { lines, "http_port", "9000" });
-        set.Invoke(null, new object[] { lines, "lan", "1" });
-        Assert.AreEqual(new[] { "http_port_preferred=8800", "http_port=9000", "lan=1" }, lines.ToArray());
+        ToolForm f = (ToolForm)ToolForm.Create(mode);
+        f.Show();
+        Pump(() => ((FlowLayoutPanel)Field(f, "btns")).Controls.Count > 0);
+        return f;
+    }
+    static string Head(ToolForm f) { return ((Label)Field(f, "head")).Text; }
+
+    [Test] public void SettingsSaveWritesIniAndRefusesPort80()
+    {
+        Install("8806");
+        Run("stop");
+        ToolForm f = Open("settings");
+        string ini = Path.Combine(dir, "tools", "server.ini"), before = File.ReadAllText(ini);
+        ((NumericUpDown)Field(f, "num")).Value = 80;
+        StringAssert.StartsWith("Port 80 is not used", Answer("OK", () => Btn(f, "Save").PerformClick()));
+        Assert.AreEqual(before, File.ReadAllText(ini));
+        ((NumericUpDown)Field(f, "num")).Value = 8807;
+        ((CheckBox)Field(f, "lan")).Checked = false;
+        Btn(f, "Save").PerformClick();
+        Assert.AreEqual("=x\r\nhttp_port_preferred=8807\r\nhttp_port=8807\r\nhttp_port=1\r\nlan=0\r\n", File.ReadAllText(ini));
+        Assert.AreEqual("Settings saved", Head(f));
+        Assert.IsNotNull(Btn(f, "Restart now"));
+        f.Dispose();
+    }
+
+    [Test] public void TaskModesReportTheirResult()
+    {
+        Install("8874");
+        Run("stop");
+        string log = Path.Combine(dir, "browser.log");
+        Environment.SetEnvironmentVariable("GARTELIX_BROWSER_LOG", log);
+        ToolForm f = Open("info");
+        Assert.AreEqual("The GARTELIX server is running", Head(f));
+        Btn(f, "Copy").PerformClick();
+        Assert.AreEqual("http://127.0.0.1:8874/gartelix/admin/", Clipboard.GetText());
+        Assert.AreEqual("The GARTELIX server was restarted", Head(Open("restart")));
+        Assert.AreEqual("The GARTELIX server has been stopped", Head(Open("stop")));
+        Assert.AreEqual(-1, App.ActiveCandidates());
+        Assert.AreEqual("Repaired - the GARTELIX server is running", Head(Open("repair")));
+        Open("browser"); Open("student");
+        Pump(() => File.Exists(log) && File.ReadAllLines(log).Length == 2);
+        CollectionAssert.AreEquivalent(new[] { "http://127.0.0.1:8874/gartelix/admin/", "http://127.0.0.1:8874/gartelix/" }, File.ReadAllLines(log));
+        Run("stop");
+        var busy = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 8874);
+        busy.Start();
+        f = Open("start");
+        busy.Stop();
+        Assert.AreEqual("The GARTELIX server could not be started", Head(f));
+        Assert.IsNotNull(Btn(f, "Repair")); Assert.IsNotNull(Btn(f, "Open logs"));
+        File.Delete(App.ServerScript);
+        Assert.AreEqual("The GARTELIX server script was not found", Head(Open("info")));
+    }
+
+    [Test] public void AdminStartsServerOpensAppAndTriesAgain()
+    {
+        string log = Path.Combine(dir, "browser.log");
+        Environment.SetEnvironmentVariable("GARTELIX_BROWSER_LOG", log);
+        Run("stop");
+        MainForm f = new MainForm();
+        f.Show();
+        Pump(() => ((Control)Field(f, "buttons")).Visible);
+        Assert.AreEqual("The GARTELIX server script was not found.", ((Label)Field(f, "status")).Text);
+        Install("8875");
+        Btn(f, "Try again").PerformClick();
+        Pump(() => f.IsDisposed && File.Exists(log));
+        Assert.IsTrue(f.IsDisposed);
+        Assert.AreEqual("http://127.0.0.1:8875/gartelix/admin/\n", File.ReadAllText(log));
+        Assert.AreEqual(0, App.ActiveCandidates());
+    }
+
+    [Test] public void CloseDialogKeepsCancelsOrStopsTheServer()
+    {
+        Install("8876");
+        Run("start");
+        MainForm f = new MainForm();
+        Set(f, "started", true);
+        Func<string[], bool> close = answers => {
+            Set(f, "closingAsked", false);
+            var e = new FormClosingEventArgs(CloseReason.UserClosing, false);
+            Answer(answers, () => Call(f, "OnClosing", f, e));
+            return e.Cancel;
+        };
+        try { new WebClient().DownloadString(App.BaseUrl() + "gartelix/student/"); } catch (WebException) { }
+        Assert.IsTrue(close(new[] { "Close and stop server", "No", "Cancel" }));
+        Assert.AreEqual(1, App.ActiveCandidates());
+        Assert.IsFalse(close(new[] { "Close - keep server running" }));
+        Assert.AreEqual(1, App.ActiveCandidates());
+        Assert.IsFalse(close(new[] { "Close and stop server", "Yes" }));
+        Assert.AreEqual(-1, App.ActiveCandidates());
+        f.Dispose();
     }
 
     [Test] public void UninstallRunRemovesRootAndSavesData()
@@ -135,7 +220,7 @@ public class Tests
     }
 
     static object Field(object o, string n) { return o.GetType().GetField(n, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(o); }
-    static object Call(object o, string n, params object[] a) { return o.GetType().GetMethod(n, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(o, a); }
+    static object Call(object o, string n, params object[] a) { return o.GetType().GetMethod(n, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, Array.ConvertAll(a, x => x.GetType()), null).Invoke(o, a); }
 
     [Test] public void SetupArgsAndScriptLines()
     {
@@ -176,7 +261,7 @@ public class Tests
                 if (f.Modal && k < answers.Length && Btn(f, answers[k]) != null)
                 {
                     if (f.GetType().Name == "MessageBoxForm") seen += (string)Field(f, "msgbox_text");
-                    Btn(f, answers[k++]).PerformClick();
+                    f.BeginInvoke((MethodInvoker)Btn(f, answers[k++]).PerformClick);
                     return;
                 }
         };
