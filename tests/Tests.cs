@@ -199,24 +199,49 @@ public class Tests
         f.Dispose();
     }
 
-    [Test] public void UninstallRunRemovesRootAndSavesData()
+    string Root()
     {
-        string exe = Path.Combine(Repo, "002_ElnoZa/bin/Release/net48/MeltaTec.exe");
         string root = Path.Combine(dir, "UNICBTC");
         Directory.CreateDirectory(Path.Combine(root, "data"));
-        string copy = Path.Combine(dir, "u");
-        Directory.CreateDirectory(copy);
-        foreach (string f in Directory.GetFiles(Path.GetDirectoryName(exe), "M*"))
-            File.Copy(f, Path.Combine(copy, Path.GetFileName(f)));
-        File.WriteAllText(Path.Combine(copy, "Install-GARTELIX.ps1"), "");
-        ProcessStartInfo si = new ProcessStartInfo("mono", "\"" + Path.Combine(copy, "MeltaTec.exe") + "\" uninstall-run \"" + root + "\"");
-        si.UseShellExecute = false;
-        si.EnvironmentVariables["GARTELIX_DESKTOP"] = Path.Combine(dir, "desk");
-        Process p = Process.Start(si);
-        for (int i = 0; i < 300 && Directory.Exists(root); i++) System.Threading.Thread.Sleep(100);
-        try { p.Kill(); } catch { }
+        App.RootDir = root; App.ToolsDir = Path.Combine(root, "tools");
+        Environment.SetEnvironmentVariable("GARTELIX_DESKTOP", Path.Combine(dir, "desk"));
+        return root;
+    }
+
+    [Test] public void UninstallAsksThenRemovesTheRootFromACopy()
+    {
+        string root = Root();
+        Directory.CreateDirectory(App.ToolsDir);
+        File.WriteAllText(Path.Combine(App.ToolsDir, "Install-GARTELIX.ps1"), "");
+        foreach (string d in Directory.GetFiles(TestContext.CurrentContext.TestDirectory, "M*.dll")) File.Copy(d, Path.Combine(App.ToolsDir, Path.GetFileName(d)));
+        ToolForm f = Open("uninstall");
+        Button go = Btn(f, "Uninstall");
+        Assert.IsFalse(go.Enabled);
+        foreach (Control c in ((Control)Field(f, "area")).Controls) if (c is CheckBox) ((CheckBox)c).Checked = true;
+        go.PerformClick();
+        Pump(() => !Directory.Exists(root));
+        Process.Start("pkill", "-f \"uninstall-run " + root + "\"").WaitForExit();
+        Assert.IsTrue(f.IsDisposed);
         Assert.IsFalse(Directory.Exists(root));
         Assert.IsTrue(Directory.Exists(Path.Combine(dir, "desk")));
+    }
+
+    [Test] public void UninstallRunReportsMissingScriptThenRemovesRoot()
+    {
+        string root = Root(), script = Path.Combine(TestContext.CurrentContext.TestDirectory, "Install-GARTELIX.ps1");
+        ToolForm f = Open("uninstall-run");
+        Assert.AreEqual("GARTELIX MAKER could not be removed", Head(f));
+        Assert.IsTrue(Directory.Exists(root));
+        File.WriteAllText(script, "");
+        try
+        {
+            f = (ToolForm)ToolForm.Create("uninstall-run");
+            f.Show();
+            Pump(() => Btn(f, "Close") != null);
+            Assert.AreEqual("GARTELIX MAKER has been removed", Head(f));
+            Assert.IsFalse(Directory.Exists(root));
+        }
+        finally { File.Delete(script); }
     }
 
     static object Field(object o, string n) { return o.GetType().GetField(n, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(o); }
