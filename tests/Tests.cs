@@ -87,6 +87,22 @@ public class Tests
         StringAssert.Contains("state=stopped", File.ReadAllText(Path.Combine(dir, "tools", "server-status.txt")));
     }
 
+    [Test] public void QuietServerExitsWithScriptCodeAndSetupGateStopsEveryMode()
+    {
+        Install("8875");
+        foreach (string f in Directory.GetFiles(TestContext.CurrentContext.TestDirectory, "M*")) File.Copy(f, Path.Combine(dir, "tools", Path.GetFileName(f)));
+        Process p = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "tools", "MeltaTec.exe") + "\" server -quiet") { UseShellExecute = false });
+        p.WaitForExit();
+        Assert.AreEqual(0, p.ExitCode);
+        Assert.AreEqual(0, Run("stop"));
+        SetupForm s = new SetupForm(new string[0]);
+        Call(s, "StartAppGuard");
+        App.Front = null;
+        try { Assert.AreEqual(0, typeof(App).GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { new[] { "admin" } })); }
+        finally { Call(s, "StopAppGuard"); s.Dispose(); }
+        Assert.IsNull(App.Front);
+    }
+
     [Test] public void PortFallsBackAndBusyPortFails()
     {
         Install("0");
