@@ -251,9 +251,7 @@ public class Tests
         File.WriteAllText(script, "");
         try
         {
-            f = (ToolForm)ToolForm.Create("uninstall-run");
-            f.Show();
-            Pump(() => Btn(f, "Close") != null);
+            f = Open("uninstall-run");
             Assert.AreEqual("GARTELIX MAKER has been removed", Head(f));
             Assert.IsFalse(Directory.Exists(root));
         }
