@@ -160,6 +160,10 @@ public class Tests
         Assert.AreEqual("http://127.0.0.1:8874/gartelix/admin/", Clipboard.GetText());
         Assert.AreEqual("The GARTELIX server was restarted", Head(Open("restart")));
         Assert.AreEqual("The GARTELIX server has been stopped", Head(Open("stop")));
+        string path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", "/usr/bin:/bin");
+        try { Assert.AreEqual("The GARTELIX server could not be stopped", Head(Open("stop"))); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
         Assert.AreEqual(-1, App.ActiveCandidates());
         Assert.AreEqual("Repaired - the GARTELIX server is running", Head(Open("repair")));
         Open("browser"); Open("student");

@@ -234,7 +234,8 @@ namespace MeltaTec
             {
                 Busy("Stopping the GARTELIX server...", "Please wait.");
                 Run(delegate { return App.RunServerScript("stop", 90000); }, delegate(int rc) {
-                    Done("ok", "The GARTELIX server has been stopped", "Students cannot use the assessment portal until the server is started again (desktop icon or Start Menu > Start GARTELIX server).");
+                    if (rc != 0) Done("bad", "The GARTELIX server could not be stopped", "It may still be running. See the logs folder for details.");
+                    else Done("ok", "The GARTELIX server has been stopped", "Students cannot use the assessment portal until the server is started again (desktop icon or Start Menu > Start GARTELIX server).");
                     AddButton("Close", true, delegate { Close(); });
                 });
                 return;
