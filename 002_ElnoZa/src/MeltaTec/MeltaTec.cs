@@ -369,7 +369,7 @@ namespace MeltaTec
             {
                 // The environment is created once and shared through App.Env. Every WebView2 that
                 // uses the same user-data folder must share compatible options, so it is reused
-                // rather than rebuilt on each retry.
+                // rather than rebuilt on each retry, until its browser process exits.
                 if ((App.Env == null))
                 {
                     // Put the WebView2 user data in the writable app-data folder.
@@ -401,8 +401,19 @@ namespace MeltaTec
                         // process failures are left to WebView2.
                         if ((e.ProcessFailedKind == CoreWebView2ProcessFailedKind.BrowserProcessExited))
                         {
-                            // "Try again" runs StartServer again, which reopens the app after the
-                            // script reports the server as started.
+                            // The dead control and its environment cannot be used again, so a
+                            // new hidden control takes its place. "Try again" runs StartServer
+                            // again, which reopens the app in it after the script reports the
+                            // server as started.
+                            WebView2 dead = this.web;
+                            this.web = new WebView2();
+                            this.web.Dock = DockStyle.Fill;
+                            this.web.Visible = false;
+                            this.web.DefaultBackgroundColor = dead.DefaultBackgroundColor;
+                            this.Controls.Add(this.web);
+                            this.Controls.Remove(dead);
+                            App.Env = null;
+                            this.BeginInvoke(new MethodInvoker(dead.Dispose));
                             this.ShowProblem("The application window stopped working.", "Click \"Try again\" to reopen it.");
                         }
                     };
@@ -487,6 +498,7 @@ namespace MeltaTec
             // Cancel keeps the window open and leaves closingAsked false, so the next close
             // attempt asks again.
             DialogResult r = dlg.ShowDialog(this);
+            dlg.Dispose();
             if ((r == DialogResult.Cancel))
             {
                 e.Cancel = true;
