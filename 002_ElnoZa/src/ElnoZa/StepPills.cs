@@ -35,7 +35,7 @@ namespace ElnoZa {
           else {
             using (SolidBrush b = new SolidBrush(i == current ? Ui.AccentSoft : Color.White)) g.FillEllipse(b, r);
             using (Pen p = new Pen(i == current ? Ui.Accent : Ui.LineStrong, i == current ? 1.8f : 1.2f)) g.DrawEllipse(p, r.X + 1f, r.Y + 1f, d - 2f, d - 2f);
-            TextRenderer.DrawText(g, (i + 1).ToString(), Ui.F(8.5f, FontStyle.Bold), Rectangle.Round(r), Ui.Ink, TextFormatFlags.NoPadding | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            using (Font nf = Ui.F(8.5f, FontStyle.Bold)) TextRenderer.DrawText(g, (i + 1).ToString(), nf, Rectangle.Round(r), Ui.Ink, TextFormatFlags.NoPadding | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
           }
           // Layout per step: 22 px circle, 7 px gap, label, 6 px gap, then a 22 px connector
           // inside a 30 px slot. Everything is scaled by Ui.Px.
