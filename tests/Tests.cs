@@ -357,6 +357,7 @@ public class Tests
     {
         SetupForm f = new SetupForm(new[] { "-InstallDir", dir, "-NoAutoStart" });
         f.Show();
+        Set(f, "tempDir", Directory.CreateDirectory(Path.Combine(dir, "unpack")).FullName); // as an unpack that stopped partway leaves it
         Call(f, "StartInstall");
         StringAssert.StartsWith("Please wait", Answer("OK", () => f.Close()));
         Pump(() => !(bool)Field(f, "installing"));

@@ -70,6 +70,7 @@ class SetupForm : Form
     private Mutex setupMutex;
     private volatile bool watchApp = false;
     private string tempDir = null;
+    private bool unpacked = false;
     private string failMessage = "";
     private StringBuilder errLines = new StringBuilder();
     private List<string> warnings = new List<string>();
@@ -826,11 +827,11 @@ class SetupForm : Form
         {
             SetProgress(1, 0, "Unpacking the installation files...");
             string self = Assembly.GetExecutingAssembly().Location;
-            // The package is unpacked only once per run of this window. After "Try again" the same
-            // tempDir is used again, and Cleanup deletes it when the form closes.
-            if (tempDir == null)
+            // The package is unpacked until one run of this window completes it. After that, "Try
+            // again" uses the same tempDir again, and Cleanup deletes it when the form closes.
+            if (!unpacked)
             {
-                tempDir = Path.Combine(Path.GetTempPath(), "GARTELIX_Setup_" + Guid.NewGuid().ToString("N").Substring(0, 8));
+                if (tempDir == null) tempDir = Path.Combine(Path.GetTempPath(), "GARTELIX_Setup_" + Guid.NewGuid().ToString("N").Substring(0, 8));
                 Directory.CreateDirectory(tempDir);
                 int lastPct = -1;
                 int n = GartelixSetup.Extract(self, tempDir, delegate(double f) {
@@ -841,6 +842,7 @@ class SetupForm : Form
                     int pct = 1 + (int)(f * 9);
                     if (pct != lastPct) { lastPct = pct; SetProgress(pct, -1, null); }
                 });
+                unpacked = true;
                 AddLog("[OK] " + n + " installation files unpacked");
             }
             string ps = Path.Combine(tempDir, "Install-GARTELIX.ps1");

@@ -173,10 +173,11 @@ class SetupForm : Form
     /// </summary>
     volatile bool            watchApp;
     /// <summary>
-    /// Created on the first install run only; a Try again run reuses the unpacked files, and
-    /// Cleanup deletes the folder when the form closes.
+    /// Created on the first install run only; a Try again run reuses the unpacked files once
+    /// unpacked is set, and Cleanup deletes the folder when the form closes.
     /// </summary>
     string                   tempDir;
+    bool                     unpacked;
     /// <summary>
     /// Set by a FAIL line or a caught exception on the worker; any non-empty value sends Finished
     /// to the failure page even with exit code 0.
@@ -1244,12 +1245,13 @@ class SetupForm : Form
             // 1. unpack the application
             SetProgress(1, 0, "Unpacking the installation files...");
             string selfPath = Assembly.GetExecutingAssembly().Location;
-            // Unpacking happens only on the first run; a Try again run reuses tempDir.
-            if (tempDir == null)
+            // Unpacking is repeated until one run completes it; a later Try again run reuses
+            // tempDir.
+            if (!unpacked)
             {
                 // The folder name takes the first 8 hex characters of a new GUID, making a clash
                 // between runs unlikely.
-                tempDir = Path.Combine(Path.GetTempPath(), "GARTELIX_Setup_" + Guid.NewGuid().ToString("N").Substring(0, 8));
+                if (tempDir == null) tempDir = Path.Combine(Path.GetTempPath(), "GARTELIX_Setup_" + Guid.NewGuid().ToString("N").Substring(0, 8));
                 Directory.CreateDirectory(tempDir);
                 int lastPct = -1;
                 // Unpack progress fills the first 10 percent: v = 1 + (int)(f × 9). Example: f =
@@ -1258,6 +1260,7 @@ class SetupForm : Form
                     int v = 1 + (int)(f * 9);
                     if (v != lastPct) { lastPct = v; SetProgress(v, -1, null); }
                 });
+                unpacked = true;
                 AddLog("[OK] " + count + " installation files unpacked");
             }
 
