@@ -409,7 +409,7 @@ class SetupForm : Form
         }
         if (here || onOld)
         {
-            if (onOld) lines.Add("GARTELIX MAKER was found in " + oldDir + ". It will be moved to this folder and updated - your exam data, backups and settings are kept, and " + oldDir + " is removed.");
+            if (onOld) lines.Add("GARTELIX MAKER was found in " + detected + ". It will be moved to this folder and updated - your exam data, backups and settings are kept, and " + detected + " is removed.");
             else lines.Add("GARTELIX MAKER is already installed in this folder. It will be updated - your exam data and backups are kept.");
             // keep the port a student may already be using
             try

@@ -664,7 +664,7 @@ class SetupForm : Form
         if (present || oldPresent)
         {
             if (oldPresent)
-                msgs.Add("GarraRo GARTELIX was found in " + GartelixSetup.OldInstallDir() + ". It will be moved to this folder and updated - your exam data, backups and settings are kept, and " + GartelixSetup.OldInstallDir() + " is removed.");
+                msgs.Add("GarraRo GARTELIX was found in " + legacyDir + ". It will be moved to this folder and updated - your exam data, backups and settings are kept, and " + legacyDir + " is removed.");
             else
                 msgs.Add("GarraRo GARTELIX is already installed in this folder. It will be updated - your exam data and backups are kept.");
             // keep the port the existing install uses
