@@ -972,8 +972,8 @@ class SetupForm : Form
             for (int i = 0; i < StageNames.Length; i++) steps.Set(i, 2);
             lblStatus.Text = "Finished.";
             FillFinishInfo();
-            // This sleeps on the UI thread. The bar only gets painted at 100 % if painting happens
-            // before the page changes.
+            // This sleeps on the UI thread, so the bar is painted at 100 % first.
+            Refresh();
             Thread.Sleep(350);       // let the bar show 100%
             ShowPage(pFinish);
             ExitCode = 0;

@@ -1410,7 +1410,8 @@ class SetupForm : Form
             lblStatus.Text = "Finished.";
             // The summary is built before the page is shown.
             FillFinishInfo();
-            // a beat so the green bar is seen before the next page
+            // a beat so the green bar is painted and seen before the next page
+            Refresh();
             Thread.Sleep(350);
             // The finish page hides Back and Cancel, so Finish is the only way out.
             ShowPage(pFinish);
