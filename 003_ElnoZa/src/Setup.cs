@@ -275,12 +275,15 @@ class ArtPanel : Panel
         }
         int isz = ElnoZa.Ui.Px(36);
         if (icon != null)
-            g.DrawIcon(new Icon(icon, isz, isz), new Rectangle(badge.X + ElnoZa.Ui.Px(12), badge.Y + (badge.Height - isz) / 2, isz, isz));
+            using (Icon sized = new Icon(icon, isz, isz))
+                g.DrawIcon(sized, new Rectangle(badge.X + ElnoZa.Ui.Px(12), badge.Y + (badge.Height - isz) / 2, isz, isz));
         int tx = badge.X + ElnoZa.Ui.Px(12) + isz + ElnoZa.Ui.Px(10);
-        TextRenderer.DrawText(g, "GARTELIX MAKER", ElnoZa.Ui.F(11, FontStyle.Bold),
-            new Point(tx, badge.Y + ElnoZa.Ui.Px(10)), ElnoZa.Ui.Ink, TextFormatFlags.NoPrefix);
-        TextRenderer.DrawText(g, "Setup  ·  version " + GartelixSetup.Version(), ElnoZa.Ui.F(9),
-            new Point(tx, badge.Y + ElnoZa.Ui.Px(33)), ElnoZa.Ui.Ink, TextFormatFlags.NoPrefix);
+        using (Font f1 = ElnoZa.Ui.F(11, FontStyle.Bold))
+            TextRenderer.DrawText(g, "GARTELIX MAKER", f1,
+                new Point(tx, badge.Y + ElnoZa.Ui.Px(10)), ElnoZa.Ui.Ink, TextFormatFlags.NoPrefix);
+        using (Font f2 = ElnoZa.Ui.F(9))
+            TextRenderer.DrawText(g, "Setup  ·  version " + GartelixSetup.Version(), f2,
+                new Point(tx, badge.Y + ElnoZa.Ui.Px(33)), ElnoZa.Ui.Ink, TextFormatFlags.NoPrefix);
     }
 }
 
