@@ -136,19 +136,19 @@ namespace MeltaTec
             this.buttons.Margin = new Padding(0, ElnoZa.Ui.Px(16), 0, 0);
             this.buttons.BackColor = Color.White;
             this.buttons.Visible = false;
-            this.buttons.Controls.Add(MakeButton("Try again", true, delegate(object param0, EventArgs param1)
+            this.buttons.Controls.Add(MakeButton("Try again", true, delegate(object s, EventArgs e)
             {
                 this.StartServer();
             }));
-            this.buttons.Controls.Add(MakeButton("Repair server", false, delegate(object param0, EventArgs param1)
+            this.buttons.Controls.Add(MakeButton("Repair server", false, delegate(object s, EventArgs e)
             {
                 this.Repair();
             }));
-            this.buttons.Controls.Add(MakeButton("Open logs folder", false, delegate(object param0, EventArgs param1)
+            this.buttons.Controls.Add(MakeButton("Open logs folder", false, delegate(object s, EventArgs e)
             {
                 App.OpenExternal(Path.Combine(App.RootDir, "logs"));
             }));
-            this.buttons.Controls.Add(MakeButton("Close", false, delegate(object param0, EventArgs param1)
+            this.buttons.Controls.Add(MakeButton("Close", false, delegate(object s, EventArgs e)
             {
                 this.closingAsked = true;
                 this.Close();
@@ -283,12 +283,12 @@ namespace MeltaTec
                     // The status text is fetched on the UI thread after the script returns. When
                     // it is empty, the user is pointed to the logs folder instead of seeing a
                     // blank card.
-                    string status2 = App.StatusText();
+                    string info = App.StatusText();
                     if ((rc == -2))
                     {
-                        status2 = ("The server did not finish starting within 4 minutes.\r\n" + status2);
+                        info = ("The server did not finish starting within 4 minutes.\r\n" + info);
                     }
-                    this.ShowProblem("The GARTELIX server could not be started.", (status2 == "" ? "See the logs folder for details." : status2));
+                    this.ShowProblem("The GARTELIX server could not be started.", (info == "" ? "See the logs folder for details." : info));
                 }));
             })
             {

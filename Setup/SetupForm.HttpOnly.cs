@@ -231,7 +231,7 @@ class SetupForm : Form
             else if (key == "previewpage" && next != null) { int.TryParse(next, out previewPage); i++; }
             else passThrough.Add(a);
         }
-        // Out-of-range ports and port 80 fall back to 8800. Validate2 rejects 80 again for the
+        // Out-of-range ports and port 80 fall back to 8800. Validate rejects 80 again for the
         // same reason.
         if (port < 1 || port > 65535 || port == 80) port = 8800;
     }
@@ -656,14 +656,14 @@ class SetupForm : Form
 
         // Visible buttons are placed from the right in the order Cancel, Next, Back, 10 px apart.
         // Hidden ones leave no gap.
-        int leftx = bottom.Width - ElnoZa.Ui.Px(28f);
+        int left = bottom.Width - ElnoZa.Ui.Px(28f);
         ElnoZa.FlatButton[] order = new ElnoZa.FlatButton[] { btnCancel, btnNext, btnBack };
         foreach (ElnoZa.FlatButton b in order)
         {
             if (!b.Visible) continue;
-            leftx -= b.Width;
-            b.Left = leftx;
-            leftx -= ElnoZa.Ui.Px(10f);
+            left -= b.Width;
+            b.Left = left;
+            left -= ElnoZa.Ui.Px(10f);
         }
         btnCancel.Invalidate();
         btnNext.Invalidate();
@@ -679,7 +679,7 @@ class SetupForm : Form
         if (current == pWelcome) { ShowPage(pOptions); return; }
         if (current == pOptions)
         {
-            if (!Validate2()) return;
+            if (!Validate()) return;
             List<string> antivirusNames = GartelixSetup.ThirdPartyAntivirusProducts();
             if (antivirusNames.Count > 0)
             {
@@ -739,7 +739,7 @@ class SetupForm : Form
         return new TextBox { ReadOnly = true, TabStop = false, Font = ElnoZa.Ui.F(11f), BackColor = Color.FromArgb(236, 239, 243), ForeColor = Color.Black, Cursor = Cursors.Default, Text = text };
     }
 
-    private bool Validate2()
+    private bool Validate()
     {
         string d = txtDir.Text.Trim().TrimEnd(new char[] { '\\' });
         string e = null;
@@ -789,7 +789,7 @@ class SetupForm : Form
     }
 
     // invoked on the UI thread
-    private void Ui2(MethodInvoker m)
+    private void Ui(MethodInvoker m)
     {
         // BeginInvoke throws once the window handle is gone. Late updates from worker threads are
         // then dropped rather than crashing.
@@ -798,7 +798,7 @@ class SetupForm : Form
 
     private void SetProgress(float pct, int stage, string status)
     {
-        Ui2(new MethodInvoker(delegate {
+        Ui(delegate {
             // A negative pct, stage or null status means "leave unchanged". This lets STEP lines
             // change only the text.
             if (pct >= 0) { bar.Value = pct; lblPercent.Text = ((int)pct) + " %"; }
@@ -811,12 +811,12 @@ class SetupForm : Form
                     steps.Set(i, i < stage ? 2 : (i == stage ? 1 : 0));
             }
             if (status != null) lblStatus.Text = status;
-        }));
+        });
     }
 
     private void AddLog(string line)
     {
-        Ui2(new MethodInvoker(delegate { log.AppendText(line + "\r\n"); }));
+        Ui(delegate { log.AppendText(line + "\r\n"); });
     }
 
     private void InstallThread()
@@ -897,7 +897,7 @@ class SetupForm : Form
         }
         int rc = code;
         // The exit code is copied to a local before the UI call.
-        Ui2(new MethodInvoker(delegate { Finished(rc); }));
+        Ui(delegate { Finished(rc); });
     }
 
     private void OnScriptLine(string line)
@@ -909,9 +909,9 @@ class SetupForm : Form
         }
         // A script line is "@@TAG" or "@@TAG|param". Only the first '|' splits tag from param, so
         // PROGRESS keeps "pct|stage" inside param. A literal \n in param becomes a line break.
-        int bar2 = line.IndexOf('|');
-        string tag = bar2 > 0 ? line.Substring(2, bar2 - 2) : line.Substring(2);
-        string param = bar2 > 0 ? line.Substring(bar2 + 1).Replace("\\n", "\r\n") : "";
+        int pipe = line.IndexOf('|');
+        string tag = pipe > 0 ? line.Substring(2, pipe - 2) : line.Substring(2);
+        string param = pipe > 0 ? line.Substring(pipe + 1).Replace("\\n", "\r\n") : "";
         switch (tag)
         {
             case "STEP":
@@ -988,14 +988,14 @@ class SetupForm : Form
             // mark the stage that was running as failed
             for (int i = 0; i < StageNames.Length; i++)
                 if (steps.State[i] == 1) steps.Set(i, 3);
-            string a = Path.Combine(Path.GetTempPath(), "GARTELIX_Install.log");
+            string logFile = Path.Combine(Path.GetTempPath(), "GARTELIX_Install.log");
             // These script messages are matched on their text to show the security-software advice
             // instead of the raw reason.
-            bool patchProblem = msg.IndexOf("PHP does not start", StringComparison.OrdinalIgnoreCase) >= 0 || msg.IndexOf("PHP executable was not copied", StringComparison.OrdinalIgnoreCase) >= 0 || msg.IndexOf("PHP cannot start", StringComparison.OrdinalIgnoreCase) >= 0;
-            if (patchProblem)
-                failText.Text = "An antivirus or your PC security may have stopped the installation.\r\n\r\nHow to fix this:\r\n - If you have verified this installer, check your security software's Protection History and use its allow or restore option for the trusted Setup file.\r\n - Make sure there are at least 2 GB free on the PC drive.\r\n - Change the parent folder with Browse during setup; the installation folder will end in UNICBTC (for example C:\\UNICBTC).\r\n - If the issue persists, contact the Developer.\r\n\r\nThe full log is in: " + a;
+            bool phpIssue = msg.IndexOf("PHP does not start", StringComparison.OrdinalIgnoreCase) >= 0 || msg.IndexOf("PHP executable was not copied", StringComparison.OrdinalIgnoreCase) >= 0 || msg.IndexOf("PHP cannot start", StringComparison.OrdinalIgnoreCase) >= 0;
+            if (phpIssue)
+                failText.Text = "An antivirus or your PC security may have stopped the installation.\r\n\r\nHow to fix this:\r\n - If you have verified this installer, check your security software's Protection History and use its allow or restore option for the trusted Setup file.\r\n - Make sure there are at least 2 GB free on the PC drive.\r\n - Change the parent folder with Browse during setup; the installation folder will end in UNICBTC (for example C:\\UNICBTC).\r\n - If the issue persists, contact the Developer.\r\n\r\nThe full log is in: " + logFile;
             else
-                failText.Text = msg + "\r\n\r\nHow to fix this:\r\n - Close other programs that may use the GARTELIX folder and try again.\r\n - Make sure there are at least 2 GB free on the PC drive.\r\n - Choose a parent folder with Browse; the final folder name is UNICBTC.\r\n - If the issue persists, contact the Developer.\r\n\r\nThe full log is in: " + a;
+                failText.Text = msg + "\r\n\r\nHow to fix this:\r\n - Close other programs that may use the GARTELIX folder and try again.\r\n - Make sure there are at least 2 GB free on the PC drive.\r\n - Choose a parent folder with Browse; the final folder name is UNICBTC.\r\n - If the issue persists, contact the Developer.\r\n\r\nThe full log is in: " + logFile;
             ShowPage(pFail);
             ExitCode = 1;
         }

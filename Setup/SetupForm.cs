@@ -817,9 +817,9 @@ class SetupForm : Form
         ElnoZa.Card card = new ElnoZa.Card();
         card.Fill = ElnoZa.Ui.Panel;
         card.Width = cw;
-        // cy is the y cursor inside the card; cw2 is the text width after 16-pixel side padding.
+        // cy is the y cursor inside the card; textWidth leaves 16 pixels of padding on each side.
         int cy = ElnoZa.Ui.Px(14);
-        int cw2 = cw - ElnoZa.Ui.Px(32);
+        int textWidth = cw - ElnoZa.Ui.Px(32);
 
         // A port reported by the script takes precedence over the port chosen on the options page.
         string usedPort = First("port", ((int)numPort.Value).ToString());
@@ -827,31 +827,31 @@ class SetupForm : Form
 
         // A newdb value of "1" adds the first-start instructions at the top of the card.
         if (First("newdb", "0") == "1")
-            cy = Line(card, "First start", "Fill in the setup form: school name, address, phone number, administrator password and two security questions", cy, cw2);
+            cy = Line(card, "First start", "Fill in the setup form: school name, address, phone number, administrator password and two security questions", cy, textWidth);
 
         List<string> ips = results.ContainsKey("ip") ? results["ip"] : new List<string>();
         if (ips.Count > 0)
         {
             List<string> urls = new List<string>();
             foreach (string ip in ips) urls.Add("http://" + ip + ":" + usedPort + "/student");
-            cy = Line(card, "Students open", string.Join("     ", urls.ToArray()), cy, cw2);
+            cy = Line(card, "Students open", string.Join("     ", urls.ToArray()), cy, textWidth);
             List<string> st = new List<string>();
             foreach (string ip in ips) st.Add("http://" + ip + ":" + usedPort + "/staff");
-            cy = Line(card, "Staff open", string.Join("     ", st.ToArray()), cy, cw2);
+            cy = Line(card, "Staff open", string.Join("     ", st.ToArray()), cy, textWidth);
             // A reported secure port of "0" leaves out the HTTPS line.
             if (usedSecurePort != "0")
             {
                 List<string> secure = new List<string>();
                 foreach (string ip in ips) secure.Add("https://" + ip + ":" + usedSecurePort + "/student");
-                cy = Line(card, "Secure (HTTPS)", string.Join("     ", secure.ToArray()), cy, cw2);
+                cy = Line(card, "Secure (HTTPS)", string.Join("     ", secure.ToArray()), cy, textWidth);
             }
         }
         else if (chkLan.Checked)
         {
             // With no reported addresses, a placeholder address is shown; chkLan starts checked
             // and cannot be toggled by the user.
-            cy = Line(card, "Students open", "http://<this computer's IP address>:" + usedPort + "/student", cy, cw2);
-            cy = Line(card, "Staff open", "http://<this computer's IP address>:" + usedPort + "/staff", cy, cw2);
+            cy = Line(card, "Students open", "http://<this computer's IP address>:" + usedPort + "/student", cy, textWidth);
+            cy = Line(card, "Staff open", "http://<this computer's IP address>:" + usedPort + "/staff", cy, textWidth);
         }
 
         // The card's height is set only after all lines are placed, from the final cursor.
@@ -967,15 +967,15 @@ class SetupForm : Form
         btnNext.Text      = (p == pOptions) ? "Install" : (p == pFinish ? "Finish" : (p == pFail ? "Try again" : "Next  ›"));
 
         // lay out right to left: Cancel never moves, Next before it, Back before that
-        int xx = bottom.Width - ElnoZa.Ui.Px(28);
+        int left = bottom.Width - ElnoZa.Ui.Px(28);
         // Example: with Cancel and Next visible, Cancel ends 28 pixels from the right and Next
         // ends 10 pixels left of it; hidden buttons take no space.
         foreach (ElnoZa.FlatButton b in new ElnoZa.FlatButton[] { btnCancel, btnNext, btnBack })
         {
             if (!b.Visible) continue;
-            xx -= b.Width;
-            b.Left = xx;
-            xx -= ElnoZa.Ui.Px(10);
+            left -= b.Width;
+            b.Left = left;
+            left -= ElnoZa.Ui.Px(10);
         }
         // Repaints the two buttons whose captions may have changed.
         btnCancel.Invalidate(); btnNext.Invalidate();
@@ -1340,9 +1340,9 @@ class SetupForm : Form
         // The tag runs from after "@@" to the first '|'; the value is the rest, with literal \n
         // turned into line breaks. Example: "@@PROGRESS|42.5|3" gives tag PROGRESS and value
         // "42.5|3".
-        int bar2 = line.IndexOf('|');
-        string tag = bar2 > 0 ? line.Substring(2, bar2 - 2) : line.Substring(2);
-        string val = bar2 > 0 ? line.Substring(bar2 + 1).Replace("\\n", "\r\n") : "";
+        int pipe = line.IndexOf('|');
+        string tag = pipe > 0 ? line.Substring(2, pipe - 2) : line.Substring(2);
+        string val = pipe > 0 ? line.Substring(pipe + 1).Replace("\\n", "\r\n") : "";
 
         // Unknown tags are ignored.
         switch (tag)
