@@ -62,8 +62,7 @@ namespace MeltaTec
                 // Quotes and a trailing backslash are stripped so that Path.GetDirectoryName-style
                 // parents and Combine give the folder itself; "C:\X\" becomes "C:\X" and tools
                 // becomes "C:\X\tools".
-                string w = UninstallRoot.Trim().Trim('"');
-                RootDir = w.TrimEnd('\\');
+                RootDir = UninstallRoot.Trim().Trim('"').TrimEnd('\\');
                 ToolsDir = Path.Combine(RootDir, "tools");
             }
             ServerScript = Path.Combine(ToolsDir, "GARTELIX-Server.ps1");
@@ -184,7 +183,7 @@ namespace MeltaTec
         public static void BringUp(Form f)
         {
             if (f.WindowState == FormWindowState.Minimized)
-                f.WindowState = (f == (Form)Window) ? FormWindowState.Maximized : FormWindowState.Normal;
+                f.WindowState = (f == Window) ? FormWindowState.Maximized : FormWindowState.Normal;
             f.Show();
             f.Activate();
             // Show and Activate alone may not raise a window owned by another thread's input, so
@@ -230,8 +229,7 @@ namespace MeltaTec
         public static List<string[]> Addresses()
         {
             List<string[]> list = new List<string[]>();
-            string st = StatusText();
-            foreach (string ln in st.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (string ln in StatusText().Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 int i = ln.IndexOf("http://", StringComparison.OrdinalIgnoreCase);
                 if (i < 0) continue;
@@ -449,7 +447,7 @@ namespace MeltaTec
             {
                 // Only popup and tool windows close themselves; a script cannot close the admin
                 // main window.
-                if (owner != (Form)Window) owner.Close();
+                if (owner != Window) owner.Close();
             };
         }
 

@@ -259,9 +259,6 @@ namespace MeltaTec
                 }
                 catch (Exception ex)
                 {
-                    // This value is never read after the return. Only the PowerShell-launch
-                    // failure message below reaches the user.
-                    rc = -3;
                     this.BeginInvoke(new MethodInvoker(delegate()
                     {
                         this.ShowProblem("Windows PowerShell could not be started.", ex.Message);

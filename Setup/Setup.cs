@@ -102,7 +102,7 @@ static class GartelixSetup
                     {
                         // Copies in chunks of at most 1 MiB. The cast back to int is safe because
                         // the value never exceeds buf.Length.
-                        int want = (int)Math.Min((long)buf.Length, left);
+                        int want = (int)Math.Min(buf.Length, left);
                         int got = fs.Read(buf, 0, want);
                         if (got <= 0) throw new Exception("The installer is damaged (unexpected end).");
                         o.Write(buf, 0, got);
@@ -110,7 +110,7 @@ static class GartelixSetup
                         // Progress is a fraction from 0 to 1 of all payload bytes read so far,
                         // headers included, so it rises across files and not per file.
                         if (progress != null && payloadLen > 0)
-                            progress((double)(fs.Position - offset) / (double)payloadLen);
+                            progress((double)(fs.Position - offset) / payloadLen);
                     }
                 }
             }

@@ -783,7 +783,7 @@ class SetupForm : Form
         // This hides the title-bar close box during the install. Finished turns it back on.
         ControlBox = false;
 
-        Thread th = new Thread(new ThreadStart(this.InstallThread));
+        Thread th = new Thread(InstallThread);
         th.IsBackground = true;
         th.Start();
     }
@@ -895,9 +895,7 @@ class SetupForm : Form
             failMessage = ex.Message;
             code = 1;
         }
-        int rc = code;
-        // The exit code is copied to a local before the UI call.
-        Ui(delegate { Finished(rc); });
+        Ui(delegate { Finished(code); });
     }
 
     private void OnScriptLine(string line)

@@ -1323,9 +1323,7 @@ class SetupForm : Form
             code = 1;
         }
 
-        // Copied to a local so the posted delegate captures a fixed value.
-        int ec = code;
-        Ui(delegate { Finished(ec); });
+        Ui(delegate { Finished(code); });
     }
 
     /// <summary>Handle one line the installation script wrote to stdout.</summary>

@@ -10,7 +10,6 @@ using MeltaTec;
 // Each test works in its own temp folder; the server tests drive stubs/powershell.exe.
 public class Tests
 {
-    static readonly string Repo = Path.GetFullPath(Path.Combine(TestContext.CurrentContext.TestDirectory, "../../../.."));
     string dir;
 
     [SetUp] public void Make() { dir = Path.Combine(Path.GetTempPath(), "gxt" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(dir); }
