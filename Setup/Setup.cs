@@ -256,10 +256,10 @@ class ArtPanel : Panel
             ElnoZa.Ui.Bubbles(g, full, Color.White);
         }
 
-        int M = ElnoZa.Ui.Px(18);
+        int margin = ElnoZa.Ui.Px(18);
 
         // Badge with logo and name.
-        Rectangle badge = new Rectangle(M, M, Width - M * 2, ElnoZa.Ui.Px(62));
+        Rectangle badge = new Rectangle(margin, margin, Width - margin * 2, ElnoZa.Ui.Px(62));
         using (GraphicsPath path = ElnoZa.Ui.Round(badge, ElnoZa.Ui.Px(14)))
         {
             using (SolidBrush sh = new SolidBrush(Color.FromArgb(40, 0, 0, 40)))

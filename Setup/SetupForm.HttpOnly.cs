@@ -301,18 +301,18 @@ class SetupForm : Form
         pOptions.Controls.Add(sub);
 
         // folder
-        Label la = ElnoZa.Ui.Text("Install folder", 10.5f, FontStyle.Bold);
-        la.Location = new Point(0, Below(sub, 18));
-        pOptions.Controls.Add(la);
+        Label lblDir = ElnoZa.Ui.Text("Install folder", 10.5f, FontStyle.Bold);
+        lblDir.Location = new Point(0, Below(sub, 18));
+        pOptions.Controls.Add(lblDir);
         txtDir = LockedBox(installDir);
-        int bw = ElnoZa.Ui.Px(104f);
-        int drw = cw - bw - ElnoZa.Ui.Px(10f);
-        int drt = Below(la, 6);
-        txtDir.SetBounds(0, drt, drw, ElnoZa.Ui.Px(30f));
+        int btnW = ElnoZa.Ui.Px(104f);
+        int dirWidth = cw - btnW - ElnoZa.Ui.Px(10f);
+        int rowY = Below(lblDir, 6);
+        txtDir.SetBounds(0, rowY, dirWidth, ElnoZa.Ui.Px(30f));
         pOptions.Controls.Add(txtDir);
-        ElnoZa.FlatButton br = new ElnoZa.FlatButton("Browse...", false);
-        br.SetBounds(txtDir.Right + ElnoZa.Ui.Px(10f), drt - ElnoZa.Ui.Px(4f), bw, ElnoZa.Ui.Px(38f));
-        br.Click += delegate {
+        ElnoZa.FlatButton browse = new ElnoZa.FlatButton("Browse...", false);
+        browse.SetBounds(txtDir.Right + ElnoZa.Ui.Px(10f), rowY - ElnoZa.Ui.Px(4f), btnW, ElnoZa.Ui.Px(38f));
+        browse.Click += delegate {
             using (FolderBrowserDialog fd = new FolderBrowserDialog())
             {
                 fd.Description = "Choose the folder where GARTELIX MAKER will be installed.";
@@ -324,7 +324,7 @@ class SetupForm : Form
                     txtDir.Text = GartelixSetup.NormalizeInstallDir(fd.SelectedPath);
             }
         };
-        pOptions.Controls.Add(br);
+        pOptions.Controls.Add(browse);
         txtDir.TextChanged += delegate { CheckExisting(); };
 
         Label hint = ElnoZa.Ui.Para("Choose a parent folder with Browse; UNICBTC is always the final folder name.", 9.5f, cw);
@@ -414,8 +414,8 @@ class SetupForm : Form
             // keep the port a student may already be using
             try
             {
-                string[] sini = File.ReadAllLines(Path.Combine(detected, @"tools\server.ini"));
-                foreach (string l in sini)
+                string[] ini = File.ReadAllLines(Path.Combine(detected, @"tools\server.ini"));
+                foreach (string l in ini)
                     if (l.StartsWith("http_port_preferred="))
                     {
                         // "http_port_preferred=" is 20 characters long, so Substring(20) is the
@@ -741,28 +741,28 @@ class SetupForm : Form
 
     private bool Validate()
     {
-        string d = txtDir.Text.Trim().TrimEnd(new char[] { '\\' });
-        string e = null;
+        string dir = txtDir.Text.Trim().TrimEnd(new char[] { '\\' });
+        string err = null;
         // The path must begin with a drive letter, a colon and a backslash. Paths like
         // "\\server\share" or "relative\path" are rejected.
-        if (d.Length < 3 || !char.IsLetter(d[0]) || d[1] != ':' || d[2] != '\\')
-            e = "Enter a full folder path, for example " + GartelixSetup.DefaultInstallDir() + ".";
-        else if (!String.Equals(Path.GetFileName(d), "UNICBTC", StringComparison.OrdinalIgnoreCase))
-            e = "The install folder must end in UNICBTC. Choose its parent folder with Browse.";
-        else if (d.IndexOfAny(new char[] { '"', '%', '&', '|', '<', '>', '^', '*', '?' }) >= 0)
-            e = "The install folder contains a character Windows does not allow in a folder name.";
+        if (dir.Length < 3 || !char.IsLetter(dir[0]) || dir[1] != ':' || dir[2] != '\\')
+            err = "Enter a full folder path, for example " + GartelixSetup.DefaultInstallDir() + ".";
+        else if (!String.Equals(Path.GetFileName(dir), "UNICBTC", StringComparison.OrdinalIgnoreCase))
+            err = "The install folder must end in UNICBTC. Choose its parent folder with Browse.";
+        else if (dir.IndexOfAny(new char[] { '"', '%', '&', '|', '<', '>', '^', '*', '?' }) >= 0)
+            err = "The install folder contains a character Windows does not allow in a folder name.";
         // The port is checked even when the folder already failed, but only the first error is
         // shown.
-        int pp = (int)numPort.Value;
-        if (e == null && pp == 80) e = "Port 80 is not used by GARTELIX MAKER. Choose another port, for example 8800.";
-        if (e != null)
+        int newPort = (int)numPort.Value;
+        if (err == null && newPort == 80) err = "Port 80 is not used by GARTELIX MAKER. Choose another port, for example 8800.";
+        if (err != null)
         {
-            MessageBox.Show(this, e, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(this, err, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return false;
         }
         // Only after validation do the chosen folder and port replace the values given on the
         // command line.
-        installDir = d; port = pp;
+        installDir = dir; port = newPort;
         return true;
     }
 

@@ -34,7 +34,7 @@ class SetupForm : Form
     /// Starts at 1, meaning failure; only a successful Finished or the Finish button sets 0, so
     /// closing by Cancel, Close or a declined security notice reports failure.
     /// </summary>
-    public int ExitCode = 1;   // read by the stub after the form closes
+    public int ExitCode = 1;   // read by GartelixSetup.Main after the form closes
 
     /// <summary>
     /// Labels of the install page's step list; a stage number from a PROGRESS line is matched
